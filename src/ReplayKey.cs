@@ -11,7 +11,7 @@ using System.Windows.Forms;
 class ReplayKey: NativeWindow, IDisposable {
     readonly Process server;
     private string current="";
-    public ReplayKey(Process p){server=p;CreateHandle(new CreateParams());}
+    public ReplayKey(Process p){server=p;CreateHandle(new CreateParams{Caption=""});}
     [DllImport("user32.dll")]static extern bool RegisterHotKey(IntPtr h,int id,uint mods,uint vk);[DllImport("user32.dll")]static extern bool UnregisterHotKey(IntPtr h,int id);
     public void Update(string key){
         if(key==null||key==current)return;
