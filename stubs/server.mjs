@@ -9,10 +9,10 @@ import readline from 'node:readline';
 
 const [command, name] = process.argv.slice(2);
 if (command) {
+  if (!name) { console.error('No account name given.'); process.exit(2); }
   const file = path.join(process.env.RAGE_DATA || process.env.RAGE_ROOT || '.', 'accounts.json');
   const accounts = fs.existsSync(file) ? JSON.parse(fs.readFileSync(file, 'utf8')) : {};
   const roles = new Set(accounts[name] || []);
-  if (!name) { console.error('No account name given.'); process.exit(2); }
   if (command === '--grant-founder') roles.add('founder');
   else if (command === '--grant-admin') roles.add('admin');
   else if (command === '--revoke-founder' && roles.has('founder')) roles.delete('founder');

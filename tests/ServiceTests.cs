@@ -12,7 +12,7 @@ public class ServiceTests
     // Another program holding a hotkey, through the same stand-in.
     [DllImport("libwinapi.so")] static extern bool RegisterHotKey(IntPtr h, int id, uint mods, uint vk);
 
-    static string Data() { string d = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")); return d; }
+    static string Data() { return Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")); }
 
     static string Get(string url, string method = "GET")
     {
@@ -52,29 +52,18 @@ public class ServiceTests
     public void IncompleteLicenceIsRefused()
     {
         string licence = Path.Combine(Ui.Root, "neural", "supertonic", "LICENSE");
-        string full = File.ReadAllText(licence);
-        File.WriteAllText(licence, full.Replace("Attachment A", ""));
-        try
-        {
-            using (Ui.Env("RAGE_DATA", Data()))
-                Assert.Equal(new[] { "The Supertonic licence is incomplete. Extract the full RageMate download again." }, Ui.Run(Ui.Close));
-        }
-        finally { File.WriteAllText(licence, full); }
+        using (Ui.Swap(licence, File.ReadAllText(licence).Replace("Attachment A", "")))
+        using (Ui.Env("RAGE_DATA", Data()))
+            Assert.Equal(new[] { "The Supertonic licence is incomplete. Extract the full RageMate download again." }, Ui.Run(Ui.Close));
     }
 
     [Fact]
     public void ServiceThatNeverAnswersIsReported()
     {
-        string server = Path.Combine(Ui.Root, "platform", "server.mjs");
-        string real = File.ReadAllText(server);
-        File.WriteAllText(server, "process.exit(0);");
-        try
-        {
-            using (Ui.Env("RAGE_DATA", Data()))
-            using (Ui.Env("RAGE_PORT", "47311"))
-                Assert.StartsWith("The local service did not start on port 47311.", Ui.Run(Ui.Click("I agree")).Last());
-        }
-        finally { File.WriteAllText(server, real); }
+        using (Ui.Swap(Path.Combine(Ui.Root, "platform", "server.mjs"), "process.exit(0);"))
+        using (Ui.Env("RAGE_DATA", Data()))
+        using (Ui.Env("RAGE_PORT", "47311"))
+            Assert.StartsWith("The local service did not start on port 47311.", Ui.Run(Ui.Click("I agree")).Last());
     }
 
     [Fact]

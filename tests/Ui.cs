@@ -76,6 +76,14 @@ static class Ui
         return new Restore(() => Environment.SetEnvironmentVariable(name, old));
     }
 
+    /// <summary>Replaces a file's text for one test and puts the old text back when disposed.</summary>
+    public static IDisposable Swap(string path, string text)
+    {
+        string old = File.ReadAllText(path);
+        File.WriteAllText(path, text);
+        return new Restore(() => File.WriteAllText(path, old));
+    }
+
     sealed class Restore : IDisposable
     {
         readonly Action undo;
