@@ -85,7 +85,7 @@ public class ServiceTests
             Assert.True(RegisterHotKey(new IntPtr(7), 2, 0x1, 0x79));
             Get(origin + "/replay?key=Alt+F10", "POST");
             Assert.True(Eventually(() => Get(origin + "/input").Contains("BUSY")));
-            Assert.Empty(Ui.Run(Ui.Close, "--quit"));
+            Ui.Main("--quit");
             Assert.Equal("RageMate Live 11 | Voice model terms", run.Result.First());
             Assert.True(Eventually(() => { try { Get(origin + "/health"); return false; } catch (WebException) { return true; } }));
         }

@@ -1,5 +1,6 @@
 // Runs the launcher's own Main in this process, as RageMate.exe does, and answers the windows it opens.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -22,7 +23,14 @@ static class Ui
         if (!File.Exists(Path.Combine(Root, "runtime", "node.exe")))
             Process.Start("ln", "-s /usr/bin/node \"" + Path.Combine(Root, "runtime", "node.exe") + "\"").WaitForExit();
         Environment.SetEnvironmentVariable("ProgramFiles", Path.Combine(Stubs, "browser"));
+        // One UI thread for every Main, as in the program: Mono posts Application.ExitThread's quit
+        // to the thread that first used the display.
+        var thread = new Thread(() => { foreach (Action a in work.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
     }
+
+    static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
 
     /// <summary>A message box's message, else the window title.</summary>
     public static string Text(Form f) { return message.DeclaringType.IsInstanceOfType(f) ? (string)message.GetValue(f) : f.Text; }
@@ -41,18 +49,28 @@ static class Ui
         return false;
     }
 
-    /// <summary>Runs Main with args until it returns, handing each window it shows to answer on the UI
-    /// thread; returns the windows' texts in order.</summary>
+    /// <summary>Calls Main with args on the calling thread, for launches that show no window.</summary>
+    public static void Main(params string[] args) { main.Invoke(null, new object[] { args }); }
+
+    /// <summary>Frees the folder's mutex if Main left it owned, as the end of the launcher's process does.</summary>
+    static void EndLaunch()
+    {
+        string key = (string)main.DeclaringType.GetMethod("InstanceKey", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { Root });
+        try { using (var held = Mutex.OpenExisting(@"Local\RageMatePlatform." + key)) held.ReleaseMutex(); }
+        catch (WaitHandleCannotBeOpenedException) { }
+    }
+
+    /// <summary>Runs Main with args on the UI thread until it returns, handing each window it shows to
+    /// answer; returns the windows' texts in order.</summary>
     public static List<string> Run(Action<Form> answer, params string[] args)
     {
         var seen = new List<string>();
         Exception failed = null;
-        var thread = new Thread(() => { try { main.Invoke(null, new object[] { args }); } catch (Exception e) { failed = e; } });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
+        var finished = new ManualResetEvent(false);
+        work.Add(() => { try { Main(args); } catch (Exception e) { failed = e; } finally { EndLaunch(); finished.Set(); } });
         var done = new HashSet<Form>();
         var clock = Stopwatch.StartNew();
-        while (!thread.Join(100))
+        while (!finished.WaitOne(100))
         {
             if (clock.Elapsed.TotalSeconds > 60) throw new TimeoutException(string.Join(" | ", seen));
             Form[] open;
