@@ -62,12 +62,15 @@ static class Ui
 
     /// <summary>Runs Main with args on the UI thread until it returns, handing each window it shows to
     /// answer; returns the windows' texts in order.</summary>
-    public static List<string> Run(Action<Form> answer, params string[] args)
+    public static List<string> Run(Action<Form> answer, params string[] args) { return Run(answer, () => Main(args)); }
+
+    /// <summary>Runs launch on the UI thread in the same way.</summary>
+    public static List<string> Run(Action<Form> answer, Action launch)
     {
         var seen = new List<string>();
         Exception failed = null;
         var finished = new ManualResetEvent(false);
-        work.Add(() => { try { Main(args); } catch (Exception e) { failed = e; } finally { EndLaunch(); finished.Set(); } });
+        work.Add(() => { try { launch(); } catch (Exception e) { failed = e; } finally { EndLaunch(); finished.Set(); } });
         var done = new HashSet<Form>();
         var clock = Stopwatch.StartNew();
         while (!finished.WaitOne(100))
