@@ -1,7 +1,7 @@
 // Stand-in for the release server at https://releases.example, not the real one. After
-// stubs/release-setup it listens on 127.0.0.1:443 with the certificate made there, and serves
-// /downloads/latest.json, computed from the installer file it holds, and that file as
-// /downloads/RAGE-MATE-Setup-<version>.exe.
+// stubs/release-setup it listens on 127.0.0.1:443 with the certificate made there (kept in
+// /etc/ssl/releases.example/), and serves /downloads/latest.json, computed from the installer file
+// it holds, and that file as /downloads/RAGE-MATE-Setup-<version>.exe.
 //   node release-server.mjs [--version 5.0.2.live11] [--build 2026.12.17.live11]
 //                           [--installer FILE] [--wrong sha256|size]
 // --wrong puts a hash or size in the feed that the file does not have.
@@ -23,7 +23,8 @@ const feed = JSON.stringify({
   sha256, platform: 'windows-x64', channel: 'production',
 });
 
-const server = createServer({ key: readFileSync(dir + 'release.key'), cert: readFileSync(dir + 'release.crt') }, (req, res) => {
+const certs = '/etc/ssl/releases.example/';
+const server = createServer({ key: readFileSync(certs + 'release.key'), cert: readFileSync(certs + 'release.crt') }, (req, res) => {
   console.log(req.method, req.url);
   if (req.url === '/downloads/latest.json') {
     res.writeHead(200, { 'Content-Type': 'application/json', 'Content-Length': Buffer.byteLength(feed) });
