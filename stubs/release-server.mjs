@@ -2,8 +2,7 @@
 // stubs/release-setup it listens on 127.0.0.1:443 with the certificate made there (kept in
 // /etc/ssl/releases.example/), and serves /downloads/latest.json, computed from the installer file
 // it holds, and that file as /downloads/RAGE-MATE-Setup-<version>.exe.
-//   node release-server.mjs [--version 5.0.2.live11] [--build 2026.12.17.live11]
-//                           [--installer FILE] [--wrong sha256|size]
+//   node release-server.mjs [--version 5.0.2.live11] [--build 2026.12.17.live11] [--wrong sha256|size]
 // --wrong puts a hash or size in the feed that the file does not have.
 import { createServer } from 'node:https';
 import { createHash } from 'node:crypto';
@@ -14,7 +13,7 @@ const option = (name, fallback) => { const i = process.argv.indexOf('--' + name)
 const version = option('version', '5.0.2.live11');
 const build = option('build', '2026.12.17.live11');
 const wrong = option('wrong', '');
-const installer = readFileSync(option('installer', dir + 'setup.exe'));
+const installer = readFileSync(dir + 'setup.exe');
 const name = `/downloads/RAGE-MATE-Setup-${version}.exe`;
 let sha256 = createHash('sha256').update(installer).digest('hex');
 if (wrong === 'sha256') sha256 = createHash('sha256').update(sha256).digest('hex');
@@ -37,4 +36,4 @@ const server = createServer({ key: readFileSync(certs + 'release.key'), cert: re
     res.end();
   }
 });
-server.listen(Number(process.env.RELEASE_PORT || 443), '127.0.0.1', () => console.log('release server ready', version, build));
+server.listen(443, '127.0.0.1', () => console.log('release server ready', version, build));

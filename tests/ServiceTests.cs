@@ -19,7 +19,7 @@ public class ServiceTests
         using (var wc = new WebClient()) return method == "GET" ? wc.DownloadString(url) : wc.UploadString(url, "");
     }
 
-    static bool Eventually(Func<bool> done)
+    internal static bool Eventually(Func<bool> done)
     {
         for (int i = 0; i < 100; i++) { try { if (done()) return true; } catch (WebException) { } Thread.Sleep(100); }
         return false;

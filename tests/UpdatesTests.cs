@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -30,7 +29,7 @@ public class UpdatesTests
         Assert.False(Updates.Verify(file, new Updates.Package { size = 5, sha256 = hash.Replace(hash[0], hash[0] == 'a' ? 'b' : 'a') }));
     }
 
-    /// <summary>Starts the stand-in release server with args until disposed.</summary>
+    /// <summary>Starts the stand-in release server with args and waits until it listens.</summary>
     static Process Serve(params string[] args)
     {
         var server = Process.Start(new ProcessStartInfo("node", "\"" + Path.Combine(Ui.Stubs, "release-server.mjs") + "\" " + string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true });
@@ -75,8 +74,7 @@ public class UpdatesTests
             var shown = Update(true, 2, "--build", "2026.12.17.live11");
             Assert.Contains(shown, s => s.StartsWith("RageMate 5.0.2.live11 is available."));
             Assert.Contains(shown, s => s.StartsWith("SHA-256 verified."));
-            for (int i = 0; i < 100 && File.ReadAllText(log) == ""; i++) Thread.Sleep(100);
-            Assert.Contains("RAGE-MATE-Setup-5.0.2.live11.exe", File.ReadAllText(log));
+            Assert.True(ServiceTests.Eventually(() => File.ReadAllText(log).Contains("RAGE-MATE-Setup-5.0.2.live11.exe")));
         }
     }
 
