@@ -390,9 +390,11 @@ static class Launcher
             using (var process = Process.Start(info))
             {
                 // ReadToEnd returns only once the process closes that stream, so both reads finish
-                // before the bounded wait.
+                // before the bounded wait. Standard error is read alongside, so a service that fills
+                // it before closing standard output isn't left blocked.
+                var errorRead = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
-                string error = process.StandardError.ReadToEnd();
+                string error = errorRead.Result;
                 process.WaitForExit(20000);
                 // An empty result shows a fallback text, and a nonzero exit code shows a warning
                 // icon.

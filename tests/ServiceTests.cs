@@ -33,6 +33,9 @@ public class ServiceTests
             Assert.Equal(new[] { "amy: founder" }, Ui.Run(Ui.Close, "--grant-founder", "amy"));
             Assert.Equal(new[] { "bob is not a founder." }, Ui.Run(Ui.Close, "--revoke-founder", "bob"));
             Assert.StartsWith("Add the account name after --grant-admin.", Ui.Run(Ui.Close, "--grant-admin", "--background").Single());
+            // A service that writes much to standard error before it closes standard output.
+            using (Ui.Swap(Path.Combine(Ui.Root, "platform", "server.mjs"), "process.stderr.write('warning\\n'.repeat(10000)); console.log('done');"))
+                Assert.StartsWith("done", Ui.Run(Ui.Close, "--grant-admin", "amy").Single());
         }
     }
 
