@@ -39,7 +39,7 @@ static class Launcher
     static int showUpdate;
 
     /// <summary>
-    /// ChoosePort-independent native layout: SetInformationJobObject receives
+    /// Native layout: SetInformationJobObject receives
     /// Marshal.SizeOf(Limits) as the length, so field order and sizes must match the native basic
     /// job limit structure, with UIntPtr fields sized by the process bitness.
     /// </summary>
