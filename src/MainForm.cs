@@ -83,7 +83,7 @@ internal static string Download(Package m,string folder,Action<int,string> progr
 /// The standalone dialog runs its own message loop, and the other shares the caller's loop.
 /// </summary>
 internal static void ShowUpdates(bool standalone){if(active!=null&&!active.IsDisposed){active.Activate();return;}active=new Updates(standalone);if(standalone)Application.Run(active);else active.Show();}
-Updates(bool bootstrap){standalone=bootstrap;this.Text="RageMate Live 11  |  Windows update";this.Font=new Font("Segoe UI",10);StartPosition=FormStartPosition.CenterScreen;ClientSize=new Size(480,190);FormBorderStyle=FormBorderStyle.FixedDialog;MaximizeBox=false;AutoScaleMode=AutoScaleMode.Dpi;Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+Updates(bool standalone){this.standalone=standalone;this.Text="RageMate Live 11  |  Windows update";this.Font=new Font("Segoe UI",10);StartPosition=FormStartPosition.CenterScreen;ClientSize=new Size(480,190);FormBorderStyle=FormBorderStyle.FixedDialog;MaximizeBox=false;AutoScaleMode=AutoScaleMode.Dpi;Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath);
  // Every way of closing the form cancels the token.
  var cancelButton=new Button{Text="Cancel",Left=20,Top=130,Width=110,Height=39};cancelButton.Click+=delegate {Close();};FormClosing+=delegate {cancel.Cancel();};
  // The first step starts when the form is shown, and each later step starts on a click.
@@ -101,10 +101,10 @@ async Task RunStep(){action.Enabled=false;try{if(release==null){var found=await 
  else if(verified==null){action.Text="Downloading…";var folder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"RageMate","Updates");
    // Progress is posted to the UI thread with BeginInvoke, and nothing is posted once cancellation
    // has been requested.
-   string result=await Task.Run(delegate {return Download(release,folder,delegate(int p,string t){if(!cancel.IsCancellationRequested)BeginInvoke(new Action(delegate {bar.Value=p;status.Text=t;}));},cancel.Token);});
-   verified=result;if(cancel.IsCancellationRequested)return;status.Text="SHA-256 verified. Save your work before continuing.\r\nSetup will open and the launcher will close.";action.Text="Open verified setup";
+   verified=await Task.Run(delegate {return Download(release,folder,delegate(int p,string t){if(!cancel.IsCancellationRequested)BeginInvoke(new Action(delegate {bar.Value=p;status.Text=t;}));},cancel.Token);});
+   if(cancel.IsCancellationRequested)return;status.Text="SHA-256 verified. Save your work before continuing.\r\nSetup will open and the launcher will close.";action.Text="Open verified setup";
   }
- else {status.Text="Rechecking SHA-256…";using(var lock_=File.Open(verified,FileMode.Open,FileAccess.Read,FileShare.Read))
+ else {status.Text="Rechecking SHA-256…";using(File.Open(verified,FileMode.Open,FileAccess.Read,FileShare.Read))
    {if(!await Task.Run(delegate {return Verify(verified,release);}))throw new InvalidDataException("Installer changed. Setup was blocked.");if(cancel.IsCancellationRequested)return;Process.Start(new ProcessStartInfo(verified){UseShellExecute=true});}
   // ExitThread ends this thread's message loop, which closes the launcher.
   Application.ExitThread();return;}
